@@ -1,0 +1,8 @@
+namespace EegToASCII
+{
+	public enum EventScope
+	{
+		Channel,
+		NonChannel
+	}
+}

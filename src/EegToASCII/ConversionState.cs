@@ -1,0 +1,9 @@
+namespace EegToASCII
+{
+	public enum ConversionState
+	{
+		Pending,
+		Converting,
+		Canceled
+	}
+}

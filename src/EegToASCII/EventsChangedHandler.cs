@@ -1,0 +1,6 @@
+using System.Collections;
+
+namespace EegToASCII
+{
+	public delegate void EventsChangedHandler(ArrayList events);
+}
