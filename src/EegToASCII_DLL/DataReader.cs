@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 using EegAnalyzersB;
-using EegSoft.BData;
 
 namespace EegToASCII
 {
@@ -52,6 +51,7 @@ namespace EegToASCII
 
 			succeeded = this.ReadInfo(this.m_FilePath);
 			if (!succeeded) return null;
+			if (this.m_EegDataInfo.NChanRemontaged == 0) this.m_Remontaged = false;
 
 			this.InitializeFromInfo();
 		
@@ -169,9 +169,13 @@ namespace EegToASCII
 		{
 			DateTime curDateTimeInclTimeBreaks = m_EegDataInfo.Clock.GetDateTime((double)currentExamScan);
 
-			EegSoft.BData.DataEvent[] evs = m_EegDataInfo.Events.FindEventsOfTypeInRange("Seizure","Seizure", curDateTimeInclTimeBreaks, DateTime.MaxValue);
+			DataEvent[] evs = m_EegDataInfo.Events.FindEventsOfTypeInRange("Seizure","Seizure", curDateTimeInclTimeBreaks, DateTime.MaxValue);
 
 			ArrayList OutEvents = m_Events.Merge(new ArrayList(evs));
+			if (OutEvents != null && this.OnEventsChanged != null)
+			{
+				this.OnEventsChanged(OutEvents);
+			}
 
 			bool timeBreaksAdded = this.UpdateTimeBreaks();
 			if (timeBreaksAdded && this.OnTimeBreaksChanged != null)
@@ -186,7 +190,7 @@ namespace EegToASCII
 		private bool UpdateTimeBreaks()
 		{
 			bool added = false;
-			foreach(DataEvent ev in this.Events.Events)
+			foreach(DataEvent ev in this.m_EegDataInfo.Events.Events)
 			{
 				if (ev.type == "TimeBreak")
 				{
@@ -238,7 +242,7 @@ namespace EegToASCII
 
 		private void InitializeFromInfo()
 		{
-			int nchan = (int)m_EegDataInfo.NChan;
+			int nchan = (int)(m_Remontaged ? m_EegDataInfo.NChanRemontaged : m_EegDataInfo.NChan);
 			uint scansPerEpoch = (uint)m_EegDataInfo.ScansPerEpoch;
 
 			
@@ -292,7 +296,7 @@ namespace EegToASCII
 					this.m_Remontaged = false;
 				} ;
 
-				for (int chan = 0; chan < m_EegDataInfo.NChan; chan++)
+				for (int chan = 0; chan < this.m_sampleRemontaged.Length; chan++)
 				{
 					dataArray[dataIndex++] = this.m_sampleRemontaged[chan];
 				}

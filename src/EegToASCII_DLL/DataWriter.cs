@@ -49,6 +49,14 @@ namespace EegToASCII
 			return true;
 		}
 
+		public void Close()
+		{
+			for (int i = 0; i < this.m_bufferedStreamOut.Length; i++)
+			{
+				this.m_bufferedStreamOut[i].Close();
+				this.m_fileStreamOut[i].Close();
+			}
+		}
 
 		
 		public int WriteEpochASCII(double[] epochOut) 

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using EegSoft.BData;
 
 namespace EegToASCII
 {

@@ -487,7 +487,7 @@ namespace EegToASCII {
 				GC.Collect();
 			}
 
-			m_EegDataInfo = EegDataInfo.GetEegDataInfoFromExamFile(inputFilePath, ref ex);
+			m_EegDataInfo = EegDataInfo.GetEegDataInfoFromExamFile(inputFilePath, out ex);
 			if(m_EegDataInfo == null) {
 				MessageBox.Show("Unsupported EEG file format", s_Caption);
 				m_ConversionState = ConversionState.Canceled;
@@ -641,6 +641,7 @@ namespace EegToASCII {
 							if(discardedScans < scansToDiscard) {
 								++discardedScans;
 								m_EegDataInfo.FileLength = m_EegDataInfo.GetDataOffset(fileLength1, (scansToGo1 - 1) - ii);
+								dataStream.Seek((long)m_EegDataInfo.FileLength, SeekOrigin.Begin);
 								continue;
 							}
 
