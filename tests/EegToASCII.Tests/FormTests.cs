@@ -61,10 +61,21 @@ namespace EegToASCII.Tests
 			return form;
 		}
 
+		// stores the trial start, or removes it where start is null; returns what was stored before
+		private static string SetTrialStart(string start)
+		{
+			RegistryKey key = Registry.CurrentUser.CreateSubKey(TrialKey);
+			string before = key.GetValue("TrialStart") as string;
+			if (start != null) key.SetValue("TrialStart", start);
+			key.Close();
+			if (start == null) Registry.CurrentUser.DeleteSubKeyTree(TrialKey);
+			return before;
+		}
+
 		[Fact]
 		public void StartGreetsOnceThenOpensWithinTheTrial()
 		{
-			Registry.CurrentUser.DeleteSubKeyTree(TrialKey, false);
+			string before = SetTrialStart(null);
 			using (Dialogs dialogs = new Dialogs())
 			{
 				EegToASCIIForm form = Open();
@@ -79,23 +90,24 @@ namespace EegToASCII.Tests
 				Assert.True(form.Visible);
 				form.Close();
 			}
+			SetTrialStart(before);
 		}
 
 		[Fact]
 		public void DeclinedOrExpiredTrialClosesTheWindow()
 		{
-			Registry.CurrentUser.DeleteSubKeyTree(TrialKey, false);
+			string before = SetTrialStart(null);
 			using (Dialogs dialogs = new Dialogs())
 			{
 				dialogs.Answer = "No";
 				Assert.False(Open().Visible);
 				Assert.Null(Registry.CurrentUser.OpenSubKey(TrialKey));
-				Registry.CurrentUser.CreateSubKey(TrialKey).SetValue("TrialStart", DateTime.Today.AddDays(-20).ToString("yyyy-MM-dd"));
+				SetTrialStart(DateTime.Today.AddDays(-20).ToString("yyyy-MM-dd"));
 				dialogs.Messages = "";
 				Assert.False(Open().Visible);
 				Assert.Equal("", dialogs.Messages);
-				Registry.CurrentUser.DeleteSubKeyTree(TrialKey, false);
 			}
+			SetTrialStart(before);
 		}
 
 		[Fact]
