@@ -76,7 +76,7 @@ namespace EegToASCII.Tests
 			{
 				if (!dialog.Modal) continue;
 				if (dialog.GetType().Name == "MessageBoxForm") this.Messages += Exam.Get(dialog, "msgbox_text") + "|";
-				else if (FileName != null) ((ComboBox)dialog.Controls[7]).Text = FileName;
+				else if (FileName != null) ((ComboBox)dialog.Controls[7]).Text = FileName;	// Mono's file dialog: its file name box
 				foreach (Control button in dialog.Controls)
 				{
 					if (button is Button && (button.Text == Answer || button.Text == "OK" || button.Text == "Open" || button.Text == "Save"))
