@@ -93,7 +93,7 @@ namespace EegToASCII
 		public void AddTimeBreak(ulong scan, double elapsedTimeWithBreaks)
 		{
 			DateTime dateTimeWithBreaks = StartDateTime.AddSeconds(elapsedTimeWithBreaks);
-			double gapSeconds = elapsedTimeWithBreaks - this.ScansToSeconds(scan);
+			double gapSeconds = elapsedTimeWithBreaks - this.GetElapsedSecondsWithBreaks(scan);
 			TimeBreak newTimeBreak = new TimeBreak(this, dateTimeWithBreaks, gapSeconds);
 			m_TimeBreaks.Add(newTimeBreak);
 		}
@@ -244,7 +244,7 @@ namespace EegToASCII
 
 		public TimeBreak AddTimeBreakIfNeeded(DateTime timeStamp)
 		{
-			if (this.StartDateTime == DateTime.MaxValue) this.StartDateTime = timeStamp;
+			if (this.StartDateTime == DateTime.MinValue) this.StartDateTime = timeStamp;
 
 			DateTime dt = this.ExamDateTime;
 			if (timeStamp != dt)

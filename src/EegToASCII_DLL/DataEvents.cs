@@ -181,7 +181,7 @@ namespace EegToASCII
 				if (startDateTime <= ev.DateTime && ev.DateTime < endDateTime)
 				{
 					if(ev.type.IndexOf(eventType) != -1 
-						|| ev.text.IndexOf(eventTextTarget) != -1)
+						|| (ev.text != null && ev.text.IndexOf(eventTextTarget) != -1))
 					{
 						eventsList.Add(ev);
 					}

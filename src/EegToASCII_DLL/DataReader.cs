@@ -89,7 +89,7 @@ namespace EegToASCII
 			{
 				try 
 				{
-					lofreq = Double.Parse(loFilterFreqStr);
+					lofreq = Double.Parse(loFilterFreqStr, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch {}
 			}

@@ -26,6 +26,9 @@ namespace EegToASCII.Tests
 			Assert.Equal(12.0, clock.GetElapsedSecondsWithNoBreaks(120), 6);
 			Assert.True(clock.IsItTimeBreak(100, 16));
 			Assert.False(clock.IsItTimeBreak(100, 15));
+			clock.AddTimeBreak(200, 30);
+			Assert.Equal(5.0, clock.LastTimeBreak.GapSeconds, 6);
+			Assert.Equal(s_Start.AddSeconds(30), clock.ScanToDateTime(200));
 		}
 
 		[Fact]
@@ -45,6 +48,10 @@ namespace EegToASCII.Tests
 			Assert.Null(clock.AddTimeBreakIfNeeded(s_Start.AddSeconds(10)));
 			Assert.Equal(3.0, clock.AddTimeBreakIfNeeded(s_Start.AddSeconds(13)).GapSeconds, 6);
 			Assert.Equal(s_Start.AddSeconds(13), clock.ExamDateTime);
+			clock = new DataClock();
+			clock.MasterSampleRate = 10;
+			Assert.Null(clock.AddTimeBreakIfNeeded(s_Start));
+			Assert.Equal(s_Start, clock.StartDateTime);
 		}
 
 		private static DataEvents ThreeEvents(DataEvent seizure, DataEvent note, DataEvent timeBreak)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -51,6 +52,23 @@ namespace EegToASCII.Tests
 		public static object Call(object owner, string name, params object[] args)
 		{
 			return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
+		}
+	}
+
+	// Runs what comes before Dispose under a locale whose decimal separator is a comma, on this thread and on new ones.
+	public class CommaLocale : IDisposable
+	{
+		private CultureInfo m_Before = CultureInfo.CurrentCulture;
+
+		public CommaLocale()
+		{
+			CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		}
+
+		public void Dispose()
+		{
+			CultureInfo.DefaultThreadCurrentCulture = null;
+			CultureInfo.CurrentCulture = m_Before;
 		}
 	}
 

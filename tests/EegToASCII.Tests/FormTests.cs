@@ -134,6 +134,7 @@ namespace EegToASCII.Tests
 			string dir = Exam.Folder();
 			string input = Exam.Make(dir, "exam", "Labels = A, B", Exam.Ramp(2, 3, 0));
 			using (Dialogs dialogs = new Dialogs())
+			using (new CommaLocale())
 			{
 				ConvertOnce(input, Path.Combine(dir, "out.csv"), false, false);
 			}
@@ -201,6 +202,7 @@ namespace EegToASCII.Tests
 			}
 			string input = Exam.Make(dir, "exam", "Rate = 256\nLabels = Offset, Mains, Step", samples);
 			using (Dialogs dialogs = new Dialogs())
+			using (new CommaLocale())
 			{
 				EegToASCIIForm form = Open();
 				((CheckBox)Get(form, "checkBoxSplitChannels")).Checked = false;
@@ -215,7 +217,7 @@ namespace EegToASCII.Tests
 			for (int i = 257; i <= 512; i++) mains = Math.Max(mains, Math.Abs(double.Parse(lines[i].Split(',')[1], CultureInfo.InvariantCulture)));
 			Assert.InRange(double.Parse(lines[512].Split(',')[0], CultureInfo.InvariantCulture), -1, 1);
 			Assert.InRange(mains, 0, 10);
-			Assert.InRange(double.Parse(lines[513].Split(',')[2], CultureInfo.InvariantCulture), 100, 600);
+			Assert.InRange(double.Parse(lines[513].Split(',')[2], CultureInfo.InvariantCulture), 300, 600);
 		}
 
 		[Fact]
@@ -233,6 +235,9 @@ namespace EegToASCII.Tests
 				Exam.Call(form, "DoConversion", dir + "/missing.eeg", dir + "/new.csv", false);
 				Exam.Call(form, "DoConversion", input, existing, false);
 				Assert.Equal("Please, enter file paths first|Unsupported EEG file format|Output files exist. Please, choose another one.|", dialogs.Messages);
+				Assert.Equal("Convert", Get(form, "buttonConvert").Text);
+				Convert(form, input, dir + "/none/out.csv");
+				Assert.Contains("none/out.csv", dialogs.Messages);
 				Assert.Equal("Convert", Get(form, "buttonConvert").Text);
 				form.Close();
 			}

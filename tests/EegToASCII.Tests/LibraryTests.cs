@@ -43,6 +43,7 @@ namespace EegToASCII.Tests
 			DataEvents events = new DataEvents();
 			events.AddEvent(new DataEvent(start.AddSeconds(1), "Seizure", null, "EEG", "Seizure onset"));
 			events.AddEvent(new DataEvent(start.AddSeconds(1), "Note", null, "EEG", "note"));
+			events.AddEvent(new DataEvent(start.AddSeconds(2), "Note"));
 			events.AddEvent(new TimeBreak(null, start.AddSeconds(7), 5).CreateEvent());
 			using (FileStream xml = File.Create(Path.Combine(dir, "exam.xml")))
 			{
@@ -100,8 +101,10 @@ namespace EegToASCII.Tests
 			double[] data = ((IDataSupplier)reader).GetNextData(out timeBreaks);
 			Assert.Equal(512, data.Length);
 			Assert.Equal(1000.0, data[511]);
-			reader.SetupFilters("3.0", "off", "none");
+			using (new CommaLocale())
+				reader.SetupFilters("3.0", "off", "none");
 			data = ((IDataSupplier)reader).GetNextData(out timeBreaks);
+			Assert.InRange(data[0], 900, 1000);
 			Assert.InRange(data[511], -1, 1);
 			reader.Close();
 		}
@@ -112,7 +115,8 @@ namespace EegToASCII.Tests
 			string dir = Exam.Folder();
 			DataWriter writer = new DataWriter();
 			Assert.True(writer.Open(Path.Combine(dir, "one.csv"), 2, false));
-			writer.WriteEpochASCII(new double[] { 1, 2, 3.5, -4 });
+			using (new CommaLocale())
+				writer.WriteEpochASCII(new double[] { 1, 2, 3.5, -4 });
 			writer.Close();
 			Assert.Equal("1.0,2.0\n3.5,-4.0\n", File.ReadAllText(Path.Combine(dir, "one.csv")));
 			Assert.True(writer.Open(Path.Combine(dir, "split.csv"), 2, true));

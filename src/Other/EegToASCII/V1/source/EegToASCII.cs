@@ -459,7 +459,7 @@ namespace EegToASCII {
 					DoConversionDelegate doConvert;
 					doConvert = new DoConversionDelegate(DoConversion);
 
-					doConvert.BeginInvoke(m_InputFilePath, m_OutputFilePath, m_SplitChannels, null, null);
+					doConvert.BeginInvoke(m_InputFilePath, m_OutputFilePath, m_SplitChannels, new AsyncCallback(DoConversionDone), doConvert);
 
 					break;
 				case ConversionState.Converting:
@@ -468,6 +468,17 @@ namespace EegToASCII {
 					break;
 				case ConversionState.Canceled:		// no buttons enabled for this state
 					break;
+			}
+		}
+
+		// called in different thread when the conversion ends: reports what stopped it and resets the buttons
+		private void DoConversionDone(IAsyncResult ar) {
+			try { ((DoConversionDelegate)ar.AsyncState).EndInvoke(ar); }
+			catch(Exception e) {
+				if(IsDisposed)
+					return;
+				MessageBox.Show(e.Message, s_Caption);
+				ShowProgress(this, new ShowProgressArgs(false, 1, 0, null));
 			}
 		}
 
@@ -509,7 +520,7 @@ namespace EegToASCII {
 			{
 				string fltrStr = GetFilterFreqStr("Lo");
 				if(fltrStr != "" && fltrStr != "off") {
-					try { lo = double.Parse(fltrStr); }
+					try { lo = double.Parse(fltrStr, System.Globalization.CultureInfo.InvariantCulture); }
 					catch { }
 				}
 				if(lo > 0) {
@@ -693,7 +704,7 @@ namespace EegToASCII {
 								int file = jj % nOutFiles;			// relies on equal channel counts in each header!
 								string ending = nOutFiles > 1 ? "\n" : jj == (data.Length - 1) ? "\n" : ",";
 								double dd = data[jj];
-								string stm = dd.ToString("####0.0#")+ending;
+								string stm = dd.ToString("####0.0#", System.Globalization.CultureInfo.InvariantCulture)+ending;
 								bytes = ascii.GetBytes(stm);
 
 								try { outStreams[file].Write(bytes, 0, bytes.Length); }
