@@ -620,23 +620,23 @@ namespace EegToASCII {
 
 					while(true) {	// cycle number 2: samples data in current slice
 
-						ulong fileLength1 = (ulong)dataStream.Length;
+						ulong fileLength = (ulong)dataStream.Length;
 						m_EegDataInfo.ResetLastWriteTime();
-						ulong scansToGo1  = m_EegDataInfo.GetSamplesCountToGo(ref fileLength1);
+						ulong scansToGo  = m_EegDataInfo.GetSamplesCountToGo(ref fileLength);
 
-						ulong dataOffset1   = m_EegDataInfo.GetDataOffset(fileLength1, scansToGo1);
+						ulong dataOffset   = m_EegDataInfo.GetDataOffset(fileLength, scansToGo);
 
-						dataStream.Seek((long)dataOffset1, SeekOrigin.Begin);
+						dataStream.Seek((long)dataOffset, SeekOrigin.Begin);
 						m_EegDataInfo.DataReader = new BinaryReader(dataStream);
 
-						m_EegDataInfo.FileLength = dataOffset1;
+						m_EegDataInfo.FileLength = dataOffset;
 
 						ushort [] samples = new ushort[m_EegDataInfo.NChan];
 						ASCIIEncoding ascii = new ASCIIEncoding();
 
 
 						showProgressArgs.m_Visible = true;
-						showProgressArgs.m_Togo = scansToGo1;
+						showProgressArgs.m_Togo = scansToGo;
 						showProgressArgs.m_Done = 0;
 						ShowProgress(paintProgressThread, showProgressArgs);
 
@@ -644,14 +644,14 @@ namespace EegToASCII {
 							break;	// no sense to go further on user's command
 
 						// process all scans
-						for(ulong ii = 0; ii < scansToGo1; ++ii) {
+						for(ulong ii = 0; ii < scansToGo; ++ii) {
 
 							#region read and record data point
 
 							// [skip first few scans]
 							if(discardedScans < scansToDiscard) {
 								++discardedScans;
-								m_EegDataInfo.FileLength = m_EegDataInfo.GetDataOffset(fileLength1, (scansToGo1 - 1) - ii);
+								m_EegDataInfo.FileLength = m_EegDataInfo.GetDataOffset(fileLength, (scansToGo - 1) - ii);
 								dataStream.Seek((long)m_EegDataInfo.FileLength, SeekOrigin.Begin);
 								continue;
 							}
@@ -673,8 +673,8 @@ namespace EegToASCII {
 								montageOK = m_EegDataInfo.ApplyMontage(samples, !bRemont, m_LoFilters, m_HiFilters, m_NotchFilters, ref data, ref formulaStringsOut);
 								if(!bRemont || montageOK)
 									break;
-								string caption = "Cannot get montage information from EEG exam file.\nEEG data will be converted in non-ref montage.";
-								MessageBox.Show(caption, s_Caption);
+								string message = "Cannot get montage information from EEG exam file.\nEEG data will be converted in non-ref montage.";
+								MessageBox.Show(message, s_Caption);
 								this.checkBoxRemontaged.Checked = false;
 								bRemont = false;
 							}
@@ -703,19 +703,18 @@ namespace EegToASCII {
 								byte [] bytes = null;
 								int file = jj % nOutFiles;			// relies on equal channel counts in each header!
 								string ending = nOutFiles > 1 ? "\n" : jj == (data.Length - 1) ? "\n" : ",";
-								double dd = data[jj];
-								string stm = dd.ToString("####0.0#", System.Globalization.CultureInfo.InvariantCulture)+ending;
-								bytes = ascii.GetBytes(stm);
+								string text = data[jj].ToString("####0.0#", System.Globalization.CultureInfo.InvariantCulture)+ending;
+								bytes = ascii.GetBytes(text);
 
 								try { outStreams[file].Write(bytes, 0, bytes.Length); }
 								catch(Exception e) { MessageBox.Show("Error writing output file. Abnormal slice termination.\n\n" + e.Message, s_Caption); break; }
 							}
 
 							++discardedScans;
-							m_EegDataInfo.FileLength = m_EegDataInfo.GetDataOffset(fileLength1, (scansToGo1 - 1) - ii);
+							m_EegDataInfo.FileLength = m_EegDataInfo.GetDataOffset(fileLength, (scansToGo - 1) - ii);
 
 							showProgressArgs.m_Visible = true;
-							showProgressArgs.m_Togo = scansToGo1;
+							showProgressArgs.m_Togo = scansToGo;
 							showProgressArgs.m_Done = ii;
 							ShowProgress(paintProgressThread, showProgressArgs);
 

@@ -129,7 +129,6 @@ namespace EegToASCII
 			for (int i = 0; i < TimeBreaks.Length; i++)
 			{
 				TimeBreak timeBreak = TimeBreaks[i];
-				DateTime afterBreakDateTime = timeBreak.DateTime;
 				DateTime breakBeginingDateTime = timeBreak.DateTime.AddSeconds(-timeBreak.GapSeconds);
 				TimeSpan scansTimeSpan = breakBeginingDateTime - beforeBreakDateTime;
 				ulong numScans = (ulong)(scansTimeSpan.TotalSeconds * MasterSampleRate);

@@ -83,9 +83,9 @@ namespace EegToASCII
 						: (indOutChan == (m_sampleOut.Length - 1) ? "\n" : ","));
 
 					double value = epochOut[indScan * nOutChan + indOutChan];
-					string myString = value.ToString("####0.0#", System.Globalization.CultureInfo.InvariantCulture) + lineEnd;
+					string text = value.ToString("####0.0#", System.Globalization.CultureInfo.InvariantCulture) + lineEnd;
 					
-					buf = ascii.GetBytes(myString);
+					buf = ascii.GetBytes(text);
 
 					try
 					{
